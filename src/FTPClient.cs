@@ -79,7 +79,7 @@ public class FTPClient {
 			fileStream.Close();
 		}
 		catch (Exception e) {
-			var hr = (long)e.GetType().GetField("_HResult", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(e);
+			var hr = (long)(int)e.GetType().GetField("_HResult", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(e);
 			var win32_error = hr & 65535;
 			if (win32_error == 39 || win32_error == 112)
 				throw e;
