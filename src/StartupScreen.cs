@@ -461,12 +461,15 @@ public class StartupScreen : UnityEngine.MonoBehaviour
             {
                 continue;
             }
-            // The current file is renamed to .old rather than deleted. CleanupOldPatcher removes
-            // it on the next run. An entry with no current file is not moved.
-            if(File.Exists(dst) && File.Exists(src))
+            // A current file is renamed to .old rather than deleted. CleanupOldPatcher removes
+            // it on the next run. An entry with no current file is moved in as it is.
+            if(File.Exists(src))
             {
-                File.SetAttributes(dst, FileAttributes.Normal);
-                File.Move(dst, dst + ".old");
+                if(File.Exists(dst))
+                {
+                    File.SetAttributes(dst, FileAttributes.Normal);
+                    File.Move(dst, dst + ".old");
+                }
                 WaitUntilFileUnlocked(new FileInfo(src));
                 File.Move(src, dst);
             }
