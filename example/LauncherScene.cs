@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
 
@@ -40,9 +41,14 @@ public static class LauncherScene
 				Type(screen, line);
 			}
 		});
-		// As the engine's quit does, this also ends a patching run that is still going.
-		Environment.Exit(0);
+		// As the engine's quit does, this ends the process at once, with a patching run that is still
+		// going. Environment.Exit can deadlock Mono's shutdown while that thread runs.
+		Console.Out.Flush();
+		_exit(0);
 	}
+
+	[DllImport("libc")]
+	private static extern void _exit(int status);
 
 	/// <summary>
 	/// Wires only the fields that Awake reaches; Start finds the others by name.

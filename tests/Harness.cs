@@ -132,9 +132,12 @@ public sealed class Game : IDisposable
 		launcher.StandardInput.Flush();
 	}
 
-	public bool Exits(int seconds = 20)
+	public void Exits(int seconds = 20)
 	{
-		return launcher.WaitForExit(seconds * 1000);
+		if (!launcher.WaitForExit(seconds * 1000))
+		{
+			WaitFor("^The launcher has not quit$", 0);
+		}
 	}
 
 	public static void Shell(string command)

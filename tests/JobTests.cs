@@ -29,7 +29,7 @@ public class JobTests
 				game.WaitFor("^RepairInstallationButton: takes clicks$");
 				game.WaitFor("^PatchNotesLabel: Patch notes for the sample game\\\\nVersion v1", 5, true);
 				game.Type("click PlayButton");
-				Assert.True(game.Exits());
+				game.Exits();
 			}
 			finally
 			{
@@ -77,8 +77,8 @@ public class JobTests
 			Assert.Equal(Unzipped(published + "Data/Localization/en.xml.gz"), File.ReadAllText(game.In("Data/Localization/en.xml")));
 			Assert.False(File.Exists(game.In("Data/Localization/en.xml.gz")));
 			Assert.False(File.Exists(game.In("Data/old.card")));
-			string[] published_list = File.ReadAllLines(published + "filelist.txt");
-			Assert.Empty(published_list.Where(l => !l.StartsWith("Data/Keeps/")).Except(File.ReadAllLines(game.In("locallist.txt"))));
+			string[] publishedList = File.ReadAllLines(published + "filelist.txt");
+			Assert.Empty(publishedList.Where(l => !l.StartsWith("Data/Keeps/")).Except(File.ReadAllLines(game.In("locallist.txt"))));
 		}
 	}
 
@@ -131,9 +131,7 @@ public class JobTests
 			}
 			finally
 			{
-				game.Type("click CloseButton");
-				game.Exits();
-				Game.Shell($"umount '{game.In("Data")}'");
+				Game.Shell($"umount -l '{game.In("Data")}'");
 			}
 		}
 	}
@@ -165,7 +163,7 @@ public class JobTests
 			game.Type("click PatchDetailsButton");
 			game.WaitFor("^OpenURL: http://127.0.0.1:8765/notes/de-DE.html$");
 			game.Type("click CloseButton");
-			Assert.True(game.Exits());
+			game.Exits();
 		}
 	}
 
@@ -181,7 +179,7 @@ public class JobTests
 			game.WaitFor("^Language_Label: Deutsch$");
 			game.WaitFor("^PatchNotesLabel: Patch-Notizen zum Beispielspiel");
 			game.Type("click CloseButton");
-			Assert.True(game.Exits());
+			game.Exits();
 			game.Start();
 			game.WaitFor("^PlayButtonText: Spielen$");
 			game.WaitFor("^Language_Label: Deutsch$");
@@ -227,7 +225,7 @@ public class JobTests
 			string patcher = Path.Combine(game.Served, "patch/patcher/");
 			File.Delete(game.In("HexPatch.txt"));
 			game.Serve().Start();
-			Assert.True(game.Exits());
+			game.Exits();
 			Assert.Equal(File.ReadAllText(patcher + "HexPatch.txt"), File.ReadAllText(game.In("HexPatch.txt")));
 			Assert.Equal(File.ReadAllText(patcher + "patcher-notes.txt"), File.ReadAllText(game.In("patcher-notes.txt")));
 			Assert.True(File.Exists(game.In("patcher.cfg.old")));
