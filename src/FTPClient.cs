@@ -5,7 +5,7 @@ using System.Net.Cache;
 using System.Net.Security;
 
 public class FTPClient {
-	private const string	ftpHost = "http://origin.dl.example";
+	private const string	ftpHost = "https://origin.dl.example";
 	private const bool		bUseCredentials = false;
 		
 	private WebClient	request = null;
@@ -71,12 +71,16 @@ public class FTPClient {
 				
 				progress?.Invoke(offset, fileSize, (float)offset/(float)fileSize);
 			}
+			// A file that does not fit in the buffer fails rather than being written cut short.
+			if (toRead == 0 && st.ReadByte() != -1) {
+				throw new IOException("The file is larger than the download buffer: " + remote);
+			}
 			
-			var fileStream = new FileStream(local, FileMode.Create, FileAccess.Write);
-			fileStream.Write(inBuf, 0, offset);
+			using (var fileStream = new FileStream(local, FileMode.Create, FileAccess.Write)) {
+				fileStream.Write(inBuf, 0, offset);
+			}
 			
 			st.Close();
-			fileStream.Close();
 		}
 		catch (Exception e) {
 			var hr = (long)(int)e.GetType().GetField("_HResult", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(e);

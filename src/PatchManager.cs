@@ -131,7 +131,7 @@ public class PatchManager
                     string value = (split.Length > 1 ? split[1].Trim() : null);
                     if (key == "md5")
                     {
-                        value = value.ToLower();
+                        value = value?.ToLower();
                         if (value == "true" || value == "yes" || value == "on" || value == "1")
                         {
                             UseTrueMD5 = true;
@@ -146,7 +146,7 @@ public class PatchManager
                     }
                     else if (key == "selfpatch")
                     {
-                        value = value.ToLower();
+                        value = value?.ToLower();
                         if (value == "false" || value == "no" || value == "off" || value == "0")
                         {
                             PatchSelf = false;
@@ -304,7 +304,10 @@ public class PatchManager
         FilesToGo = Files.Count;
         foreach (string File in Files)
         {
-            Get(RemoteHexPatchURL + File, AsLocal(File) + TmpFileExt, OriginRedirect, OnProgress);
+            if (!Get(RemoteHexPatchURL + File, AsLocal(File) + TmpFileExt, OriginRedirect, OnProgress))
+            {
+                return SelfUpdate.Error;
+            }
             FilesHandled++;
         }
         
@@ -427,7 +430,11 @@ public class PatchManager
         {
             // Delete file that's in queue.
             var next = DeleteList.Dequeue();
-            System.IO.File.Delete(next); // Could be ReadOnly, a Directory...
+            if (System.IO.File.Exists(next)) // Not a directory, nor a file queued twice and gone
+            {
+                File.SetAttributes(next, FileAttributes.Normal); // Could be ReadOnly
+                System.IO.File.Delete(next);
+            }
             return UpdateStatus.DeletingFiles;
         }
 		
@@ -441,8 +448,8 @@ public class PatchManager
 			using (FileStream fs = File.Open(directory + zipFilename, FileMode.Open))
 			{
 				using (var unzipper = new GZipStream(fs, Ionic.Zlib.CompressionMode.Decompress))
+				using (FileStream destination = File.Create(directory + destinationFilename))
 				{
-					FileStream destination = File.Create(directory + destinationFilename);
 					
 					// Simple Read Bytes
     				byte[] buffer = new byte[fs.Length];
@@ -483,7 +490,7 @@ public class PatchManager
 		{
 			if (remote[0] != '/')
 	        {
-	            return true;
+	            return false;
 	        }
 			string Error = string.Empty;
 			CurrentFileMethod = "Downloading";

@@ -32,6 +32,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
 	private static       bool					bNeedsHEXRestart= false;						// Hex needs to be relaunched in order to properly register new files, etc
 	private				 bool					startThread		= false;					    
 	private				 bool					fullCheck		= false;
+	private				 float					RetryTime		= 0f;						// A failed run is tried again from this time on, so that its message can be read
 	public static		 string					m_Language		= "en-US";
 	public static		 Dictionary<string,string> languagePairs = new Dictionary<string,string>();
 	private				 bool					isInitialized	= false;
@@ -203,22 +204,28 @@ public class StartupScreen : UnityEngine.MonoBehaviour
         {
             startThread = false;
             bForceStop = false;
+            // A run, a repair too, starts over: Play and Repair take clicks again only once it completes.
+            bPatchingComplete = false;
+            DisablePlayButton();
+            DisableRepairInstallationButton();
             // fullCheck is consumed by this run. Later automatic runs go back to a normal check.
             PatchThread.Start(fullCheck);
 			fullCheck = false;
         }
         // Any run that ends without setting bPatchingComplete, including a failed one, leaves a
-        // fresh Unstarted thread here. The next OnGUI pass then queues another run.
+        // fresh Unstarted thread here. OnGUI queues another run once 5 seconds have passed.
         if ( PatchThread.ThreadState == System.Threading.ThreadState.Aborted || PatchThread.ThreadState == System.Threading.ThreadState.Stopped )
         {
             PatchThread = new Thread(new ParameterizedThreadStart(DoPatching));
             PatchManager = null;
+            RetryTime = Time.time + 5f;
         }
         
-        // Launches HexPatch.exe and quits. This is checked every frame once the worker has flagged
-        // a restart.
+        // Launches HexPatch.exe and quits. The flag is cleared first, so that the patcher starts
+        // once even where quitting is deferred.
         if ( bNeedsHEXRestart )
         {
+            bNeedsHEXRestart = false;
             StartHEXForRestart();
         }
         
@@ -238,6 +245,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
     // Unity's equivalent of the window proc?
     private void OnGUI()
     {
+        PatchManager PatchManager = StartupScreen.PatchManager;	// Read once: the worker may clear it meanwhile
         if ( PatchManager != null )
         {
             m_InfoTextLower.text = PatchManager.CurrentFile;
@@ -264,8 +272,8 @@ public class StartupScreen : UnityEngine.MonoBehaviour
         }
         else
         {
-			// Start the patch thread if it has not been started yet
-            if ( PatchThread.ThreadState == System.Threading.ThreadState.Unstarted && !bPatchingComplete )
+			// Start the patch thread if it has not been started yet, or again after a failed run
+            if ( PatchThread.ThreadState == System.Threading.ThreadState.Unstarted && !bPatchingComplete && Time.time >= RetryTime )
             {
 				fullCheck = false;
                 startThread = true;
@@ -401,6 +409,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
             if ( status == PatchManager.UpdateStatus.Error )
             {
                 bForceStop = true;
+                Reason = PatchManager.CurrentState;
                 break;
             }
             // Finished updating
@@ -468,6 +477,8 @@ public class StartupScreen : UnityEngine.MonoBehaviour
                 if(File.Exists(dst))
                 {
                     File.SetAttributes(dst, FileAttributes.Normal);
+                    // A copy left by an earlier update is replaced: the cleanup does not reach subfolders.
+                    File.Delete(dst + ".old");
                     File.Move(dst, dst + ".old");
                 }
                 WaitUntilFileUnlocked(new FileInfo(src));
@@ -761,6 +772,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
         //Reload Patch Notes
         StartCoroutine(LoadPatchNotes());
         
+        PatchManager PatchManager = StartupScreen.PatchManager;	// Read once: the worker may clear it meanwhile
         if ( PatchManager != null )
         {
             //Update Infoline upper/lower text

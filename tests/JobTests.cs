@@ -110,8 +110,11 @@ public class JobTests
 			File.AppendAllText(game.In("patch.ini"), "selfpatch=false\n");
 			game.Start();
 			game.WaitFor("^InfoTextUpper: Update failed$", 90);
+			System.Diagnostics.Stopwatch shown = System.Diagnostics.Stopwatch.StartNew();
 			game.WaitFor("^InfoTextLower: The file list could not be downloaded.$");
 			game.WaitFor("^InfoTextUpper: Starting up...$");
+			// The failure stays readable for a while before the new try.
+			Assert.True(shown.Elapsed.TotalSeconds > 4);
 			game.WaitFor("^InfoTextLower: filelist.txt");
 		}
 	}
@@ -137,7 +140,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void RepairInstallation_FetchesADamagedFileAgain()
+	public void RepairInstallation_FetchesADamagedFileAgain_AndAFailedRepairShowsTheFailure()
 	{
 		using (Game game = new Game())
 		{
@@ -145,8 +148,17 @@ public class JobTests
 			game.WaitFor("^RepairInstallationButton: takes clicks$");
 			File.WriteAllText(game.In("Data/base.card"), "damaged");
 			game.Type("click RepairInstallationButton");
-			string published = File.ReadAllText(Path.Combine(game.Served, "patch/v1/Data/base.card"));
+			string served = Path.Combine(game.Served, "patch/v1/Data/base.card");
+			string published = File.ReadAllText(served);
 			Assert.True(game.Eventually(() => File.ReadAllText(game.In("Data/base.card")) == published));
+			// Play and Repair take no clicks while a repair runs, and a repair that fails is not shown as complete.
+			game.WaitFor("^RepairInstallationButton: takes no clicks$");
+			game.WaitFor("^RepairInstallationButton: takes clicks$");
+			File.WriteAllText(game.In("Data/base.card"), "damaged");
+			File.Delete(served);
+			game.Type("click RepairInstallationButton");
+			game.WaitFor("^PlayButton: takes no clicks$");
+			game.WaitFor("^InfoTextUpper: Update failed$", 60);
 		}
 	}
 
@@ -224,7 +236,12 @@ public class JobTests
 		{
 			string patcher = Path.Combine(game.Served, "patch/patcher/");
 			File.Delete(game.In("HexPatch.txt"));
+			// A patcher file that cannot be downloaded fails the update, with no restart; the new try gets it.
+			File.Move(patcher + "patcher-notes.txt", patcher + "patcher-notes.away");
 			game.Serve().Start();
+			game.WaitFor("^InfoTextLower: The patcher could not be updated.$", 60);
+			Assert.False(File.Exists(game.In("ran.log")));
+			File.Move(patcher + "patcher-notes.away", patcher + "patcher-notes.txt");
 			game.Exits();
 			Assert.Equal(File.ReadAllText(patcher + "HexPatch.txt"), File.ReadAllText(game.In("HexPatch.txt")));
 			Assert.Equal(File.ReadAllText(patcher + "patcher-notes.txt"), File.ReadAllText(game.In("patcher-notes.txt")));

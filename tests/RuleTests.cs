@@ -140,20 +140,49 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void UpdatePatcher_SkipsAnEntryOutsideTheFolder()
+	public void UpdatePatcher_SkipsAnEntryOutsideTheFolder_AndReplacesALeftOldCopy()
 	{
 		using (TempFolder folder = new TempFolder())
 		{
 			Directory.CreateDirectory("game");
 			Environment.CurrentDirectory = folder.Path + "game";
-			File.WriteAllLines("HexPatch.txt.new", new[] { "../outside.txt,1", "/inside.txt,2" });
+			File.WriteAllLines("HexPatch.txt.new", new[] { "../outside.txt,1", "/inside.txt,2", "sub/inside.txt,3" });
 			File.WriteAllText("../outside.txt.new", "new");
-			File.WriteAllText("inside.txt.new", "new");
-			File.WriteAllText("inside.txt", "old");
+			Directory.CreateDirectory("sub");
+			foreach (string inside in new[] { "inside.txt", "sub/inside.txt" })
+			{
+				File.WriteAllText(inside + ".new", "new");
+				File.WriteAllText(inside, "old");
+			}
+			// The cleanup removes .old files from the top folder only: one in a subfolder is left from an earlier update.
+			File.WriteAllText("sub/inside.txt.old", "older");
 			typeof(StartupScreen).GetMethod("UpdatePatcher", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 			Assert.False(File.Exists("../outside.txt"));
 			Assert.Equal(new[] { "new", "old" }, new[] { File.ReadAllText("inside.txt"), File.ReadAllText("inside.txt.old") });
+			Assert.Equal(new[] { "new", "old" }, new[] { File.ReadAllText("sub/inside.txt"), File.ReadAllText("sub/inside.txt.old") });
 			Assert.True(File.Exists("HexPatch.txt"));
+		}
+	}
+
+	[Fact]
+	public void FTPClient_DownloadFile_FailsOnAFileLargerThanTheBuffer()
+	{
+		using (Game game = new Game())
+		{
+			game.Serve();
+			byte[] buffer = FTPClient.inBuf;
+			FTPClient.inBuf = new byte[16];
+			try
+			{
+				string error;
+				// The published base.card has 17 bytes.
+				Assert.False(new FTPClient().DownloadFile("/patch/v1/Data/base.card", game.In("base.card"), out error, "http://127.0.0.1:8765", null));
+				Assert.False(File.Exists(game.In("base.card")));
+			}
+			finally
+			{
+				FTPClient.inBuf = buffer;
+			}
 		}
 	}
 }
