@@ -64,9 +64,9 @@ public class MD5Manager
 		DirectoryInfo directoryInfo = new DirectoryInfo(dirPath);
 		List<FileInfo> files = new List<FileInfo>(directoryInfo.GetFiles("*", SearchOption.AllDirectories));
 		// Files matching these names are left out of both the table and FilesToGo.
-		files.RemoveAll((FileInfo x) => x.FullName.Contains("HexPatch_Data\\"));
-		files.RemoveAll((FileInfo y) => y.FullName.Contains("UnityPlayer_Symbols.pdb"));
-		files.RemoveAll((FileInfo z) => z.FullName.Contains("HexPatch.exe"));
+		files.RemoveAll((FileInfo file) => file.FullName.Contains("HexPatch_Data\\"));
+		files.RemoveAll((FileInfo file) => file.FullName.Contains("UnityPlayer_Symbols.pdb"));
+		files.RemoveAll((FileInfo file) => file.FullName.Contains("HexPatch.exe"));
 		p.FilesToGo = files.Count;
 		int handled = 0;
 		foreach (FileInfo file in files)
@@ -169,7 +169,7 @@ public class MD5Manager
 
 	public IEnumerable<string> GetFiles()
 	{
-		return MD5Table.Keys.AsEnumerable();
+		return MD5Table.Keys;
 	}
 
 	private string Clean(string inStr)
@@ -183,10 +183,10 @@ public class MD5Manager
 	/// in a 20-byte file byte 0 folds with byte 16 and byte 5 stays as is. An empty file gives 32
 	/// zeros.
 	/// </summary>
-	private static string CalcOldMd5(string inStr)
+	private static string CalcOldMd5(string file)
 	{
 		byte[] result = new byte[16];
-		FileStream stream = File.OpenRead(inStr);
+		FileStream stream = File.OpenRead(file);
 		while (stream.Position < stream.Length)
 		{
 			byte[] block = new byte[16];
@@ -220,13 +220,13 @@ public class MD5Manager
 		return builder.ToString();
 	}
 
-	public static string CalcMD5(string inStr, bool trueMd5)
+	public static string CalcMD5(string file, bool trueMd5)
 	{
 		if (trueMd5)
 		{
-			return CalcTrueMd5(inStr);
+			return CalcTrueMd5(file);
 		}
-		return CalcOldMd5(inStr);
+		return CalcOldMd5(file);
 	}
 
 	/// <summary>
@@ -237,10 +237,9 @@ public class MD5Manager
 	public Queue<string> GenerateDeleteList()
 	{
 		Queue<string> Diff = new Queue<string>();
-		List<string> filesInMD5 = new List<string>();
 		// Only the name after the last "/" is kept, so a name anywhere in the table keeps every
 		// file with that name.
-		filesInMD5 = MD5Table.Keys.Select((string s) => s.Substring(s.LastIndexOf('/') + 1)).ToList();
+		List<string> filesInMD5 = MD5Table.Keys.Select((string s) => s.Substring(s.LastIndexOf('/') + 1)).ToList();
 		List<KeyValuePair<string, string>> patterns = new List<KeyValuePair<string, string>>();
 		patterns.Add(new KeyValuePair<string, string>("Hex_Data/", "level*"));
 		patterns.Add(new KeyValuePair<string, string>("Hex_Data/", "*.assets"));
