@@ -123,8 +123,7 @@ public class PatchManager
                 {
                     if (line.Contains("#")) // # is how to put comments in ini
                     {
-                        var tmp = line.Split('#');
-                        line = tmp[0];
+                        line = line.Split('#')[0];
                     }
                     var split = line.Split('=');
                     string key = split[0].Trim().ToLower();
@@ -298,13 +297,13 @@ public class PatchManager
         {
             LocalMd5.SetFile(BaseDirectory + LocalPatcherListFilename);
         }
-        var Files = RemoteMd5.Compare(LocalMd5, new List<string>()).Keys.ToList();
+        var files = RemoteMd5.Compare(LocalMd5, new List<string>()).Keys.ToList();
         
         FilesHandled = 0;
-        FilesToGo = Files.Count;
-        foreach (string File in Files)
+        FilesToGo = files.Count;
+        foreach (string file in files)
         {
-            if (!Get(RemoteHexPatchURL + File, AsLocal(File) + TmpFileExt, OriginRedirect, OnProgress))
+            if (!Get(RemoteHexPatchURL + file, AsLocal(file) + TmpFileExt, OriginRedirect, OnProgress))
             {
                 return SelfUpdate.Error;
             }
@@ -552,10 +551,10 @@ public class PatchManager
 	        }
 	        return false;
 		}
-		catch(Exception ex1)
+		catch(Exception ex)
 		{
 			var field = typeof(Exception).GetField( "_HResult", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic );
-			object hResult = (field != null) ? field.GetValue( ex1 ) : null;
+			object hResult = (field != null) ? field.GetValue( ex ) : null;
 			if (hResult is int)
 			{
 				long ResMask = (long)(int)hResult & 0xFFFFL;
