@@ -382,20 +382,20 @@ public class StartupScreen : UnityEngine.MonoBehaviour
         }
         
         int i;
-        // CreateDiffs is polled until it stops returning a negative value. -2 means error, 0 means
-        // there is nothing to patch, and a positive value goes on to the Advance loop. After a -2
-        // break, bForceStop is already true, so the Advance loop and the completion block below
-        // are both skipped.
+        // CreateDiffs is polled until it stops returning a negative value. StatusError means error,
+        // StatusUpToDate that there is nothing to patch, and a positive value goes on to the Advance
+        // loop. After a StatusError break, bForceStop is already true, so the Advance loop and the
+        // completion block below are both skipped.
         while ( (i = PatchManager.CreateDiffs()) < 0 && EditorRunning() )
         {
-            if ( i == -2 )	// error
+            if ( i == PatchManager.StatusError )
             {
                 bForceStop = true;
                 Reason = PatchManager.CurrentState;
                 break;
             }
         }
-        if ( i == 0 )
+        if ( i == PatchManager.StatusUpToDate )
         {
             bPatchingComplete = true;
             PatchManager = null;
@@ -458,7 +458,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
             patcherListDict.Add(split[0], split[1]);
         }
         reader.Close();
-        List<string> patcherList = new List<string>(patcherListDict.Keys.AsEnumerable());
+        List<string> patcherList = new List<string>(patcherListDict.Keys);
         // The manifest is swapped along with the files it lists.
         patcherList.Add("HexPatch.txt");
         foreach(string file in patcherList)
@@ -506,7 +506,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
     static void CleanupOldPatcher()
     {
         DirectoryInfo d = new DirectoryInfo(CalcRootFolder());
-        FileInfo[] infos = d.GetFiles("*.old", SearchOption.TopDirectoryOnly).ToArray();
+        FileInfo[] infos = d.GetFiles("*.old", SearchOption.TopDirectoryOnly);
         foreach (FileInfo f in infos)
         {
             WaitUntilFileUnlocked (f);
@@ -521,7 +521,7 @@ public class StartupScreen : UnityEngine.MonoBehaviour
             
         }
         
-        infos = d.GetFiles("*.new", SearchOption.TopDirectoryOnly).ToArray();
+        infos = d.GetFiles("*.new", SearchOption.TopDirectoryOnly);
         foreach (FileInfo f in infos)
         {
             WaitUntilFileUnlocked (f);
